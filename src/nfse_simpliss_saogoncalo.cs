@@ -254,6 +254,47 @@ namespace nfse_simpliss_saogoncalo
 
     #region Respostas
 
+    public class EnviarLoteRpsResposta
+    {
+        public string NumeroLote;
+        public DateTime DataRecebimento;
+        public string Protocolo;
+    }
+
+    public class ConsultarLoteRpsResposta
+    {
+        public sbyte Situacao;
+        [XmlIgnore]
+        public bool SituacaoSpecified;
+        [XmlArrayItem("CompNfse")]
+        public tcCompNfse[] ListaNfse;
+        public ListaMensagemRetornoLote ListaMensagemRetornoLote;
+    }
+
+    public class ConsultarNfseRpsResposta
+    {
+        public tcCompNfse CompNfse;
+    }
+
+    public class CancelarNfseResposta
+    {
+        public tcRetCancelamento RetCancelamento;
+    }
+
+    public class tcRetCancelamento
+    {
+    }
+
+    public class tcCompNfse
+    {
+        public tcNfse Nfse;
+    }
+
+    public class tcNfse
+    {
+        public tcInfNfse InfNfse;
+    }
+
     public class ListaMensagemRetornoLote
     {
         [XmlElement("MensagemRetorno")]

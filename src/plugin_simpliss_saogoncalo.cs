@@ -37,6 +37,7 @@ namespace plugins
         /// name.
         /// </summary>
         private const string NAMESPACE = "http://nfse.abrasf.org.br";
+        private const string NAMESPACE_DADOS = "http://www.abrasf.org.br/nfse.xsd";
         private string protocolo;
 
         public void Versao(ref string versao)
@@ -77,6 +78,47 @@ namespace plugins
             return;
         }
 
+        /// <summary>
+        /// Sends a lot of RPS (RecepcionarLoteRps). The reply holds the lot number, the receipt
+        /// date and the protocol, or the city's messages when no protocol came back.
+        /// </summary>
+        public void BeltaroEnviarLoteRps(nfsetipos.BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_simpliss_saogoncalo BeltaroEnviarLoteRps " + VERSAO);
+            string xml = Serializa(ConverteEnviarLoteRpsEnvio(envio.EnviarLoteRpsEnvio), NAMESPACE_DADOS);
+            string respPrefeitura = null;
+            EnviarLoteRpsResposta retorno = (EnviarLoteRpsResposta)LeRetorno(Transmite(url, certificado, "RecepcionarLoteRps", xml), typeof(EnviarLoteRpsResposta), ref respPrefeitura);
+            if (retorno.Protocolo == null)
+            {
+                resposta = "<ListaMensagemRetorno>" + montaMensagemRetorno(respPrefeitura) + "</ListaMensagemRetorno>";
+                return;
+            }
+            protocolo = retorno.Protocolo;
+            resposta = "<EnviarLoteRpsResposta>" +
+                "<NumeroLote>" + retorno.NumeroLote + "</NumeroLote>" +
+                "<DataRecebimento>" + retorno.DataRecebimento.ToString("yyyy-MM-ddTHH:mm:ss") + "</DataRecebimento>" +
+                "<Protocolo>" + protocolo + "</Protocolo>" +
+                "</EnviarLoteRpsResposta>";
+        }
+
+        /// <summary>
+        /// Cancels an NFS-e (CancelarNfse). When the city confirms, the reply is built by
+        /// MontaRetCancelamento; otherwise it holds the city's messages.
+        /// </summary>
+        public void BeltaroCancelarNfse(nfsetipos.BeltaroCancelarNfseEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_simpliss_saogoncalo BeltaroCancelarNfse " + VERSAO);
+            string xml = Serializa(ConverteCancelarNfseEnvio(envio.CancelarNfseEnvio), NAMESPACE_DADOS);
+            string respPrefeitura = null;
+            CancelarNfseResposta retorno = (CancelarNfseResposta)LeRetorno(Transmite(url, certificado, "CancelarNfse", xml), typeof(CancelarNfseResposta), ref respPrefeitura);
+            if (retorno.RetCancelamento == null)
+            {
+                resposta = "<ListaMensagemRetorno>" + montaMensagemRetorno(respPrefeitura) + "</ListaMensagemRetorno>";
+                return;
+            }
+            resposta = MontaRetCancelamento(respPrefeitura, envio);
+        }
+
         #endregion
 
         #region Consulta NFSe
@@ -89,6 +131,65 @@ namespace plugins
         {
             nfsecomum.Log.WriteLine("plugin_simpliss_saogoncalo BeltaroConsultarNfse " + VERSAO);
             resposta = nfsecomum.Rotinas.OperacaoNaoImplementada("ConsultarNfseFaixa");
+        }
+
+        /// <summary>
+        /// Queries a lot by protocol (ConsultarLoteRps). The reply is the lot's situation with its
+        /// NFS-e or its per-RPS errors, or the city's messages when no situation came back.
+        /// </summary>
+        public void BeltaroConsultarLoteRps(nfsetipos.BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_simpliss_saogoncalo BeltaroConsultarLoteRps " + VERSAO);
+            string xml = Serializa(ConverteConsultarLoteRpsEnvio(envio.ConsultarLoteRpsEnvio), NAMESPACE_DADOS);
+            string respPrefeitura = null;
+            ConsultarLoteRpsResposta retorno = (ConsultarLoteRpsResposta)LeRetorno(Transmite(url, certificado, "ConsultarLoteRps", xml), typeof(ConsultarLoteRpsResposta), ref respPrefeitura);
+            if (!retorno.SituacaoSpecified)
+            {
+                resposta = "<ListaMensagemRetorno>" + montaMensagemRetorno(respPrefeitura) + "</ListaMensagemRetorno>";
+                return;
+            }
+            nfsetipos.ConsultarLoteRpsResposta dest = new nfsetipos.ConsultarLoteRpsResposta();
+            dest.Situacao = retorno.Situacao;
+            if (retorno.ListaNfse != null)
+            {
+                dest.ListaNfse = new nfsetipos.tcCompNfse[retorno.ListaNfse.Length];
+                for (int i = 0; i < retorno.ListaNfse.Length; i++)
+                {
+                    dest.ListaNfse[i] = new nfsetipos.tcCompNfse();
+                    dest.ListaNfse[i].Nfse = new nfsetipos.tcNfse();
+                    dest.ListaNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                    ConverteNfse(retorno.ListaNfse[i].Nfse.InfNfse, dest.ListaNfse[i].Nfse.InfNfse);
+                }
+            }
+            if (retorno.ListaMensagemRetornoLote != null)
+            {
+                dest.ListaMensagemRetornoLote = new nfsetipos.ListaMensagemRetornoLote();
+                ConverteListaMensagemRetornoLote(retorno.ListaMensagemRetornoLote, dest.ListaMensagemRetornoLote);
+            }
+            resposta = Serializa(dest, null);
+        }
+
+        /// <summary>
+        /// Queries the NFS-e of one RPS (ConsultarNfsePorRps). The reply is that NFS-e, or the
+        /// city's messages when none came back.
+        /// </summary>
+        public void BeltaroConsultarNfsePorRps(nfsetipos.BeltaroConsultarNfseRpsEnvio envio, string url, X509Certificate2 certificado, ref string resposta)
+        {
+            nfsecomum.Log.WriteLine("plugin_simpliss_saogoncalo BeltaroConsultarNfsePorRps " + VERSAO);
+            string xml = Serializa(ConverteConsultarNfseRpsEnvio(envio.ConsultarNfseRpsEnvio), NAMESPACE_DADOS);
+            string respPrefeitura = null;
+            ConsultarNfseRpsResposta retorno = (ConsultarNfseRpsResposta)LeRetorno(Transmite(url, certificado, "ConsultarNfsePorRps", xml), typeof(ConsultarNfseRpsResposta), ref respPrefeitura);
+            if (retorno.CompNfse == null)
+            {
+                resposta = "<ListaMensagemRetorno>" + montaMensagemRetorno(respPrefeitura) + "</ListaMensagemRetorno>";
+                return;
+            }
+            nfsetipos.ConsultarNfseRpsResposta dest = new nfsetipos.ConsultarNfseRpsResposta();
+            dest.CompNfse = new nfsetipos.tcCompNfse();
+            dest.CompNfse.Nfse = new nfsetipos.tcNfse();
+            dest.CompNfse.Nfse.InfNfse = new nfsetipos.tcInfNfse();
+            ConverteNfse(retorno.CompNfse.Nfse.InfNfse, dest.CompNfse.Nfse.InfNfse);
+            resposta = Serializa(dest, null);
         }
 
         #endregion
@@ -349,8 +450,7 @@ namespace plugins
         }
 
         /// <summary>
-        /// Maps a cancellation request. ItemElementName is not copied, so the document type is left
-        /// at the enum's default.
+        /// Maps a cancellation request.
         /// </summary>
         public CancelarNfseEnvio ConverteCancelarNfseEnvio(nfsetipos.CancelarNfseEnvio orig)
         {
@@ -360,6 +460,7 @@ namespace plugins
             dest.Pedido.InfPedidoCancelamento.Id = orig.Pedido.InfPedidoCancelamento.Id;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new tcIdentificacaoNfse();
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new tcCpfCnpj();
+            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? ItemChoiceType.Cnpj : ItemChoiceType.Cpf;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
             // The first four characters of the NFS-e number are always dropped, with no length
@@ -509,9 +610,9 @@ namespace plugins
                     serv_dest.IssRetido = serv_orig.IssRetido;
                     serv_dest.ResponsavelRetencaoSpecified = serv_orig.ResponsavelRetencaoSpecified;
                     serv_dest.ResponsavelRetencao = serv_orig.ResponsavelRetencao;
-                    // The service-list enum is returned under its enum name (for example
-                    // "Item0101"), not the dotted code sent out.
-                    serv_dest.ItemListaServico = serv_orig.ItemListaServico.ToString();
+                    // The service-list enum is returned as the dotted code sent out (Item1401
+                    // becomes "14.01").
+                    serv_dest.ItemListaServico = serv_orig.ItemListaServico.ToString().Substring(4, 2) + "." + serv_orig.ItemListaServico.ToString().Substring(6, 2);
                     serv_dest.CodigoCnaeSpecified = serv_orig.CodigoCnaeSpecified;
                     serv_dest.CodigoCnae = serv_orig.CodigoCnae;
                     serv_dest.CodigoTributacaoMunicipio = serv_orig.CodigoTributacaoMunicipio;
@@ -595,6 +696,7 @@ namespace plugins
             if (url.ToLower().StartsWith("https"))
             {
                 httpWebRequest.ClientCertificates.Add(certificado);
+                httpWebRequest.ServerCertificateValidationCallback = ValidaCertificado;
             }
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "text/xml;charset=UTF-8";
@@ -613,6 +715,34 @@ namespace plugins
             string resposta = sr.ReadToEnd();
             sr.Close();
             return resposta;
+        }
+
+        /// <summary>
+        /// Serializes a request or a reply without an XML declaration, with ns as the default
+        /// namespace of its elements.
+        /// </summary>
+        private string Serializa(object objeto, string ns)
+        {
+            XmlWriterSettings settings = new XmlWriterSettings();
+            settings.OmitXmlDeclaration = true;
+            StringWriter texto = new StringWriter();
+            XmlWriter writer = XmlWriter.Create(texto, settings);
+            new XmlSerializer(objeto.GetType(), ns).Serialize(writer, objeto);
+            writer.Close();
+            return texto.ToString();
+        }
+
+        /// <summary>
+        /// Takes the city's reply document out of the outputXML element of the SOAP reply into
+        /// respPrefeitura, and reads it as the type given.
+        /// </summary>
+        private object LeRetorno(string soap, Type tipo, ref string respPrefeitura)
+        {
+            XmlDocument envelope = new XmlDocument();
+            envelope.XmlResolver = null;
+            envelope.LoadXml(soap);
+            respPrefeitura = envelope.GetElementsByTagName("outputXML", "*")[0].InnerText;
+            return new XmlSerializer(tipo, NAMESPACE_DADOS).Deserialize(new StringReader(respPrefeitura));
         }
 
         #endregion

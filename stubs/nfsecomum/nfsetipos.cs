@@ -16,6 +16,16 @@ namespace nfsetipos
         public ConsultarNfseFaixaEnvio ConsultarNfseFaixaEnvio;
     }
 
+    public class BeltaroConsultarLoteRpsEnvio
+    {
+        public ConsultarLoteRpsEnvio ConsultarLoteRpsEnvio;
+    }
+
+    public class BeltaroConsultarNfseRpsEnvio
+    {
+        public ConsultarNfseRpsEnvio ConsultarNfseRpsEnvio;
+    }
+
     public class BeltaroCancelarNfseEnvio
     {
         public CancelarNfseEnvio CancelarNfseEnvio;
@@ -267,6 +277,29 @@ namespace nfsetipos
     #endregion
 
     #region Respostas
+
+    public class ConsultarLoteRpsResposta
+    {
+        public sbyte Situacao;
+        [XmlArrayItem("CompNfse")]
+        public tcCompNfse[] ListaNfse;
+        public ListaMensagemRetornoLote ListaMensagemRetornoLote;
+    }
+
+    public class ConsultarNfseRpsResposta
+    {
+        public tcCompNfse CompNfse;
+    }
+
+    public class tcCompNfse
+    {
+        public tcNfse Nfse;
+    }
+
+    public class tcNfse
+    {
+        public tcInfNfse InfNfse;
+    }
 
     public class ListaMensagemRetornoLote
     {
