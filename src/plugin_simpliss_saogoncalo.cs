@@ -11,6 +11,7 @@ using System.Web.Services.Protocols;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Net.Security;
+using System.Security;
 
 
 namespace plugins
@@ -1333,7 +1334,7 @@ namespace plugins
             {
                 // Fields are read by position, not by name: the first child is the code, the
                 // second is the message and the third is the correction. A missing child yields an
-                // empty string. The texts are concatenated without escaping.
+                // empty string. The texts are escaped again as they are concatenated.
                 string codigo = node.ChildNodes.Item(0) != null ? node.ChildNodes.Item(0).InnerText : "";
                 string mensagem = node.ChildNodes.Item(1) != null ? node.ChildNodes.Item(1).InnerText : "";
                 string correcao = node.ChildNodes.Item(2) != null ? node.ChildNodes.Item(2).InnerText : "";
@@ -1346,9 +1347,9 @@ namespace plugins
 
                 mensagemRetorno = mensagemRetorno +
                 "<MensagemRetorno>" +
-                "<Codigo>" + codigo + "</Codigo>" +
-                "<Mensagem>" + mensagem + "</Mensagem>" +
-                "<Correcao>" + correcao + "</Correcao>" +
+                "<Codigo>" + SecurityElement.Escape(codigo) + "</Codigo>" +
+                "<Mensagem>" + SecurityElement.Escape(mensagem) + "</Mensagem>" +
+                "<Correcao>" + SecurityElement.Escape(correcao) + "</Correcao>" +
                 "</MensagemRetorno>";
             }
 

@@ -200,6 +200,7 @@ namespace tests
             XmlDocument resposta = Documento(ConsultaLote(Lote(), "77"));
             Assert.Equal("ListaMensagemRetorno", resposta.DocumentElement.Name);
             Assert.Equal("E20", resposta.SelectSingleNode("//MensagemRetorno/Codigo").InnerText);
+            Assert.Equal("Confira <Protocolo> & <Prestador>", resposta.SelectSingleNode("//MensagemRetorno/Correcao").InnerText);
         }
 
         [Fact]

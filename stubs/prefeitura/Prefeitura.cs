@@ -208,7 +208,7 @@ namespace prefeitura
             Lote lote;
             if (!lotes.TryGetValue(Valor(pedido, "Protocolo"), out lote) || lote.Prestador != Prestador(Filho(Filho(pedido, "Prestador"), "CpfCnpj")))
             {
-                return Documento("ConsultarLoteRpsResposta", "<ListaMensagemRetorno>" + Mensagem("E20", "Protocolo não encontrado para o prestador", "Confira o protocolo e o prestador") + "</ListaMensagemRetorno>");
+                return Documento("ConsultarLoteRpsResposta", "<ListaMensagemRetorno>" + Mensagem("E20", "Protocolo não encontrado para o prestador", "Confira &lt;Protocolo&gt; &amp; &lt;Prestador&gt;") + "</ListaMensagemRetorno>");
             }
             return Documento("ConsultarLoteRpsResposta", lote.Conteudo);
         }
