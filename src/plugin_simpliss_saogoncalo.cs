@@ -310,7 +310,7 @@ namespace plugins
                 valores_dest.DescontoIncondicionado = valores_orig.DescontoIncondicionado;
                 valores_dest.DescontoIncondicionadoSpecified = valores_orig.DescontoIncondicionadoSpecified;
                 // Normalizes the service-list code to the schema enum. Codes that are not listed
-                // come back as Item0101 (see RetornaItemListaServico).
+                // throw (see RetornaItemListaServico).
                 servico_dest.ItemListaServico = RetornaItemListaServico(servico_orig.ItemListaServico);
                 servico_dest.CodigoCnaeSpecified = servico_orig.CodigoCnaeSpecified;
                 servico_dest.CodigoCnae = servico_orig.CodigoCnae;
@@ -751,12 +751,17 @@ namespace plugins
         #region enums
 
         /// <summary>
-        /// Converts a service-list code to the schema enum. Four-digit codes without a dot are
-        /// rewritten to "NN.NN", so "1401" becomes "14.01". Any other shape, or any code not in the
-        /// table, falls back to Item0101 rather than failing. A null item throws.
+        /// Converts a service-list code to the schema enum. A code missing its leading zero gets it
+        /// back, and four-digit codes without a dot are rewritten to "NN.NN", so "901" becomes
+        /// "09.01" and "1401" becomes "14.01". Any other shape, or any code not in the table,
+        /// throws ArgumentException. A null item throws.
         /// </summary>
         public tsItemListaServico RetornaItemListaServico(string item)
         {
+            if (item.IndexOf('.') == 1 || (!item.Contains(".") && item.Length == 3))
+            {
+                item = "0" + item;
+            }
             if (!item.Contains(".") && item.Length == 4)
             {
                 item = item.Substring(0, 2) + "." + item.Substring(item.Length - 2, 2);
@@ -1150,7 +1155,7 @@ namespace plugins
                 case ("40.01"):
                     return tsItemListaServico.Item4001;
                 default:
-                    return tsItemListaServico.Item0101;
+                    throw new ArgumentException("Item da lista de serviço inválido: " + item);
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using nfse_simpliss_saogoncalo;
 using System.Xml;
 using Xunit;
@@ -95,11 +96,19 @@ namespace tests
         [InlineData("14.01", tsItemListaServico.Item1401)]
         [InlineData("1401", tsItemListaServico.Item1401)]
         [InlineData("40.01", tsItemListaServico.Item4001)]
-        [InlineData("99.99", tsItemListaServico.Item0101)]
-        [InlineData("14.1", tsItemListaServico.Item0101)]
+        [InlineData("9.01", tsItemListaServico.Item0901)]
+        [InlineData("901", tsItemListaServico.Item0901)]
         public void ItemDaListaDeServico(string item, tsItemListaServico esperado)
         {
             Assert.Equal(esperado, Classe().RetornaItemListaServico(item));
+        }
+
+        [Theory]
+        [InlineData("99.99")]
+        [InlineData("14.1")]
+        public void ItemForaDaListaDeServicoFalha(string item)
+        {
+            Assert.Throws<ArgumentException>(() => Classe().RetornaItemListaServico(item));
         }
 
         [Theory]
