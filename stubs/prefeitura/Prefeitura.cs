@@ -208,7 +208,7 @@ namespace prefeitura
             Lote lote;
             if (!lotes.TryGetValue(Valor(pedido, "Protocolo"), out lote) || lote.Prestador != Prestador(Filho(Filho(pedido, "Prestador"), "CpfCnpj")))
             {
-                return Documento("ConsultarLoteRpsResposta", "<ListaMensagemRetorno>" + Mensagem("E20", "Protocolo não encontrado para o prestador", "Confira &lt;Protocolo&gt; &amp; &lt;Prestador&gt;") + "</ListaMensagemRetorno>");
+                return Documento("ConsultarLoteRpsResposta", "<ListaMensagemRetorno>" + Mensagem("E20", "Protocolo não encontrado para o prestador", "Confira <Protocolo> & <Prestador>") + "</ListaMensagemRetorno>");
             }
             return Documento("ConsultarLoteRpsResposta", lote.Conteudo);
         }
@@ -368,7 +368,7 @@ namespace prefeitura
 
         private static string Mensagem(string codigo, string mensagem, string correcao)
         {
-            return "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + mensagem + "</Mensagem><Correcao>" + correcao + "</Correcao></MensagemRetorno>";
+            return "<MensagemRetorno><Codigo>" + codigo + "</Codigo><Mensagem>" + SecurityElement.Escape(mensagem) + "</Mensagem><Correcao>" + SecurityElement.Escape(correcao) + "</Correcao></MensagemRetorno>";
         }
 
         private static string MensagemLote(XmlNode identificacao, string codigo, string mensagem)
