@@ -1324,18 +1324,18 @@ namespace plugins
         /// </summary>
         private string montaMensagemRetorno(string resposta)
         {
-            XmlDocument today = new XmlDocument();
+            XmlDocument documento = new XmlDocument();
             // With no resolver, DTDs and external entities in the reply are not fetched while
             // parsing.
-            today.XmlResolver = null;
-            today.LoadXml(resposta);
-            XmlNodeList resultadosConsultaLoteRps = today.GetElementsByTagName("Resultado", "*");
-            if (resultadosConsultaLoteRps == null || resultadosConsultaLoteRps.Count == 0)
+            documento.XmlResolver = null;
+            documento.LoadXml(resposta);
+            XmlNodeList mensagens = documento.GetElementsByTagName("Resultado", "*");
+            if (mensagens == null || mensagens.Count == 0)
             {
-                resultadosConsultaLoteRps = today.GetElementsByTagName("MensagemRetorno", "*");
+                mensagens = documento.GetElementsByTagName("MensagemRetorno", "*");
             }
             string mensagemRetorno = "";
-            foreach (XmlNode node in resultadosConsultaLoteRps)
+            foreach (XmlNode node in mensagens)
             {
                 // Fields are read by position, not by name: the first child is the code, the
                 // second is the message and the third is the correction. A missing child yields an
