@@ -29,13 +29,12 @@ namespace plugins
         private const string VERSAONOVA = "2";
         private const string VERSAO = "v2 04/11/2020";
         /// <summary>
-        /// Same header that Transmite writes inline into nfseCabecMsg. If the data version changes,
-        /// both places must change together.
+        /// Header that Transmite writes into nfseCabecMsg.
         /// </summary>
         private const string CABECALHO = "<cabecalho versao=\"2.03\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><versaoDados>2.03</versaoDados></cabecalho>";
         /// <summary>
-        /// Base of the SOAPAction header. Transmite appends "/INfseService/" and the operation
-        /// name.
+        /// Namespace of the SOAP operation elements and base of the SOAPAction header, to which
+        /// Transmite appends "/INfseService/" and the operation name.
         /// </summary>
         private const string NAMESPACE = "http://nfse.abrasf.org.br";
         private const string NAMESPACE_DADOS = "http://www.abrasf.org.br/nfse.xsd";
@@ -685,7 +684,7 @@ namespace plugins
         /// </summary>
         private string Transmite(string url, X509Certificate2 certificado, string operacao, string xml)
         {
-            string soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\"><soapenv:Header/><soapenv:Body><nfse:" + operacao + "Request><nfseCabecMsg><![CDATA[<cabecalho versao=\"2.03\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><versaoDados>2.03</versaoDados></cabecalho>]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" +
+            string soap = "<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"" + NAMESPACE + "\"><soapenv:Header/><soapenv:Body><nfse:" + operacao + "Request><nfseCabecMsg><![CDATA[" + CABECALHO + "]]></nfseCabecMsg><nfseDadosMsg><![CDATA[" +
             xml +
             "]]></nfseDadosMsg></nfse:" + operacao + "Request></soapenv:Body></soapenv:Envelope>";
             // The full envelope, including all invoice data, is written to the log on every call.
