@@ -439,8 +439,7 @@ namespace plugins
             // Int64.Parse throw FormatException.
             if (numeroNfseInicial.Trim().Length > 11 && numeroNfseFinal.Trim().Length > 11)
             {
-                long tmp = Int64.Parse(numeroNfseInicial.Substring(4));
-                numeroNfseInicial = tmp.ToString();
+                numeroNfseInicial = Int64.Parse(numeroNfseInicial.Substring(4)).ToString();
                 numeroNfseFinal = Int64.Parse(numeroNfseFinal.Substring(4)).ToString();
             }
             dest.Faixa.NumeroNfseInicial = numeroNfseInicial.ToString();
@@ -700,10 +699,8 @@ namespace plugins
             }
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "text/xml;charset=UTF-8";
-            string SOAPAction = plugin_simpliss_saogoncalo.NAMESPACE + "/INfseService/" + operacao;
-            httpWebRequest.Headers.Add("SOAPAction", SOAPAction);
-            UTF8Encoding utf8Encoding = new UTF8Encoding();
-            byte[] bytes = utf8Encoding.GetBytes(soap);
+            httpWebRequest.Headers.Add("SOAPAction", plugin_simpliss_saogoncalo.NAMESPACE + "/INfseService/" + operacao);
+            byte[] bytes = new UTF8Encoding().GetBytes(soap);
             // ContentLength counts UTF-8 bytes, not characters, so accented text is measured
             // correctly.
             httpWebRequest.ContentLength = bytes.Length;
@@ -1287,12 +1284,10 @@ namespace plugins
         {
             string numeroNfse = Funcoes.FunGenericas.retornaNumeroNfse(envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             string cnpjprestador = envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
-            string momentoCancelamento, retCancelamento;
-            DateTime dataCancelamento = DateTime.Now;
             // Local time with no UTC offset, for example "2021-03-05T14:07:09".
-            momentoCancelamento = dataCancelamento.ToString("yyyy-MM-ddTHH:mm:ss");
+            string momentoCancelamento = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
 
-            retCancelamento = "<RetCancelamento>" +
+            return "<RetCancelamento>" +
                 "<NfseCancelamento versao=\"2.01\">" +
                 "<Confirmacao>" +
                 "<Pedido>" +
@@ -1312,8 +1307,6 @@ namespace plugins
                 "</Confirmacao>" +
                 "</NfseCancelamento>" +
                 "</RetCancelamento>";
-
-            return retCancelamento;
         }
 
         /// <summary>
